@@ -256,6 +256,7 @@ namespace Codex.EpicLootCraftFromChests {
                 var fromChests = ChestCount(itemName, chests);
                 var totalAvailable = fromInventory + fromChests;
                 var isMet = totalAvailable >= needed;
+                LogRequirementDiagnostic(itemName, needed, fromInventory, fromChests, chests == null ? 0 : chests.Count);
                 if (!isMet) return false;
             }
             return true;
