@@ -136,7 +136,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
             Save();
             if (SettingChanged != null)
@@ -226,7 +226,7 @@ namespace BepInEx.Configuration
                 if (!EqualityComparer<T>.Default.Equals(m_value, value))
                 {
                     m_value = value;
-                    ConfigFile.OnSettingChanged(this);
+                    ConfigFile.OnSettingChanged();
                 }
             }
         }
