@@ -180,12 +180,8 @@ namespace Example
         // Vanilla crafting of a recipe that needs that much of the item, at the level-1 workbench.
         private void Craft(string item, int amount)
         {
-            Piece.Requirement requirement = new Piece.Requirement();
-            requirement.m_resItem = new ItemDrop();
-            requirement.m_resItem.m_itemData.m_shared.m_name = item;
-            requirement.m_amount = amount;
             Recipe recipe = new Recipe();
-            recipe.m_resources = new Piece.Requirement[] { requirement };
+            recipe.m_resources = new Piece.Requirement[] { Requirement(item, amount) };
             recipe.m_craftingStation = m_workbench;
             bool covered = Player.HaveRequirements(recipe, false, 1, 1);
             if (covered)
@@ -194,6 +190,16 @@ namespace Example
             }
             Console.WriteLine("craft with " + amount + " " + item + ": " + (covered ? "crafted" : "not enough"));
             PrintStock(item);
+        }
+
+        // A requirement of that much of the item for a craft.
+        public static Piece.Requirement Requirement(string item, int amount)
+        {
+            Piece.Requirement requirement = new Piece.Requirement();
+            requirement.m_resItem = new ItemDrop();
+            requirement.m_resItem.m_itemData.m_shared.m_name = item;
+            requirement.m_amount = amount;
+            return requirement;
         }
 
         private void PrintStock(string item)

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using EpicLoot_UnityLib;
+using Example;
 using HarmonyLib;
 using Xunit;
 
@@ -18,16 +19,6 @@ namespace Codex.EpicLootCraftFromChests.Tests
         private string Load()
         {
             return Run("load NoVikingLeftBehind", "load Codex.EpicLootCraftFromChests");
-        }
-
-        private static Piece.Requirement Requirement(string name, int amount)
-        {
-            Piece.Requirement requirement = new Piece.Requirement();
-            requirement.m_resItem = new ItemDrop();
-            requirement.m_resItem.m_itemData.m_shared.m_name = name;
-            requirement.m_amount = amount;
-            requirement.m_amountPerLevel = amount;
-            return requirement;
         }
 
         // Without NoVikingLeftBehind, in a process of its own: once loaded, a mod stays loaded.
@@ -76,7 +67,7 @@ namespace Codex.EpicLootCraftFromChests.Tests
             Load();
             Run("carry Wood 2", "chest 5 Wood 5");
             Recipe recipe = new Recipe();
-            recipe.m_resources = new Piece.Requirement[] { Requirement("Wood", 3), Requirement("$item_upgrader_wood", 1), Requirement("Stone", 1) };
+            recipe.m_resources = new Piece.Requirement[] { Program.Requirement("Wood", 3), Program.Requirement("$item_upgrader_wood", 1), Program.Requirement("Stone", 1) };
             recipe.m_resources[2].m_upgraderResource = true;
             Assert.True(Game.Player.HaveRequirements(recipe, false, 1, 2));
             Assert.False(Game.Player.HaveRequirements(recipe, false, 1, 3));
@@ -98,11 +89,11 @@ namespace Codex.EpicLootCraftFromChests.Tests
             Inventory chest = Game.AddChest(5f, "Wood", 5).GetInventory();
             Assert.Contains("carried Wood: 0; chest 1 at 5m: 1", Run("carry Wood 2", "craft Wood 6"));
             Assert.Contains("carried Wood: 2; chest 1 at 5m: 1", Run("carry Wood 6", "craft Wood 4"));
-            Game.Player.ConsumeResources(new Piece.Requirement[] { Requirement("Wood", 1) }, 1, 1, 3);
+            Game.Player.ConsumeResources(new Piece.Requirement[] { Program.Requirement("Wood", 1) }, 1, 1, 3);
             Assert.Equal(0, chest.CountItems("Wood"));
             Run("carry Wood 1");
             chest.AddItem("Wood", 1);
-            Game.Player.ConsumeResources(new Piece.Requirement[] { Requirement("Wood", 5) }, 1, 1, 1);
+            Game.Player.ConsumeResources(new Piece.Requirement[] { Program.Requirement("Wood", 5) }, 1, 1, 1);
             Assert.Equal(0, Game.Player.GetInventory().CountItems("Wood"));
             Assert.Equal(1, chest.CountItems("Wood"));
         }
