@@ -62,7 +62,7 @@ namespace Codex.EpicLootCraftFromChests.Tests
         }
 
         [Fact]
-        public void TheCraftingCheckAddsChestStockButKeepsTheStationLevelOfAFirstCraft()
+        public void TheCraftingCheckAddsChestStockButKeepsTheStationLevel()
         {
             Load();
             Run("carry Wood 2", "chest 5 Wood 5");
@@ -75,9 +75,10 @@ namespace Codex.EpicLootCraftFromChests.Tests
             recipe.m_craftingStation = new CraftingStation();
             recipe.m_minStationLevel = 2;
             Assert.False(Game.Player.HaveRequirements(recipe, false, 1, 1));
-            Assert.True(Game.Player.HaveRequirements(recipe, false, 2, 1));
-            recipe.m_resources = new Piece.Requirement[0];
-            Assert.True(Game.Player.HaveRequirements(recipe, false, 2, 1));
+            Assert.False(Game.Player.HaveRequirements(recipe, false, 2, 1));
+            recipe.m_minStationLevel = 1;
+            recipe.m_resources[0].m_amountPerLevel = 3;
+            Assert.True(Game.Player.HaveRequirements(recipe, false, 2, 2));
             Player.m_localPlayer = null;
             Assert.False(Game.Player.HaveRequirements(recipe, false, 2, 1));
         }

@@ -180,13 +180,13 @@ namespace Codex.EpicLootCraftFromChests {
         }
 
         /// <summary>
-        /// The station level is checked only for a first craft (quality level 1 or below) at a
-        /// recipe that names a station. Upgrades and station-free recipes always pass, so the chest
-        /// fallback cannot bypass the minimum station level.
+        /// The station level is checked for a first craft and an upgrade alike at a recipe that
+        /// names a station. Station-free recipes always pass, so the chest fallback cannot bypass
+        /// the minimum station level.
         /// </summary>
         static bool HasRequiredStationForNewCraft(Recipe recipe, int qualityLevel)
         {
-            if (qualityLevel > 1 || recipe.m_craftingStation == null) return true;
+            if (recipe.m_craftingStation == null) return true;
             var station = Player.m_localPlayer.GetCurrentCraftingStation();
             return station != null && station.GetLevel() >= recipe.m_minStationLevel;
         }
@@ -209,7 +209,6 @@ namespace Codex.EpicLootCraftFromChests {
             var chests = NearbyChests();
             foreach (var req in requirements)
             {
-                if (!IsConsumableRequirement(req)) continue;
                 var itemName = RequirementItemName(req);
                 if (string.IsNullOrEmpty(itemName)) continue;
                 // The requirement amount for this quality level is scaled by the multiplier, so 3
@@ -218,7 +217,7 @@ namespace Codex.EpicLootCraftFromChests {
                 var fromInventory = Math.Min(needed, inventory.CountItems(itemName));
                 if (fromInventory > 0) inventory.RemoveItem(itemName, fromInventory);
                 var remaining = needed - fromInventory;
-                if (remaining > 0) ConsumeFromChests(itemName, remaining, chests);
+                if (remaining > 0 && IsConsumableRequirement(req)) ConsumeFromChests(itemName, remaining, chests);
             }
             return false;
         }
