@@ -11,7 +11,7 @@ using UnityEngine;
 namespace EpicLootCraftFromChests
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("randyknapp.mods.epicloot")]
+    [BepInDependency(EpicLootGuid)]
     public class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = "servidor.epicloot.craftfromchests";

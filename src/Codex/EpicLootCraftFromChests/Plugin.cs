@@ -64,7 +64,7 @@ namespace Codex.EpicLootCraftFromChests {
             // patches stay active. HaveRequirementItems is patched only when it is present.
             if (haveRequirements != null && consumeResources != null)
             {
-                // Priority 0 makes this postfix run after other postfixes, so it sees the result
+                // Priority.Last makes this postfix run after other postfixes, so it sees the result
                 // they have already settled before adding chest stock.
                 harmony.Patch(haveRequirements, postfix: LastPostfix("HaveRequirementsPostfix"));
                 var haveRequirementItems = AccessTools.Method(typeof(Player), "HaveRequirementItems", new Type[] { typeof(Recipe), typeof(bool), typeof(int), typeof(int) });
@@ -93,7 +93,7 @@ namespace Codex.EpicLootCraftFromChests {
         static HarmonyMethod LastPostfix(string methodName)
         {
             var patch = new HarmonyMethod(typeof(Plugin).GetMethod(methodName, BindingFlags.Static | BindingFlags.NonPublic));
-            patch.priority = 0; // Harmony.last
+            patch.priority = Priority.Last;
             return patch;
         }
 
