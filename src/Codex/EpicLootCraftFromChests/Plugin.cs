@@ -167,7 +167,7 @@ namespace Codex.EpicLootCraftFromChests {
         static void HaveRequirementsPostfix(Recipe recipe, bool discover, int qualityLevel, int amount, ref bool __result)
         {
             if (__result || recipe == null || recipe.m_resources == null || Player.m_localPlayer == null) return;
-            if (!HasRequiredStationForNewCraft(recipe, qualityLevel)) return;
+            if (!HasRequiredStation(recipe)) return;
             if (!CanCoverRequirements(recipe.m_resources, qualityLevel, amount)) return;
             __result = true;
         }
@@ -175,7 +175,7 @@ namespace Codex.EpicLootCraftFromChests {
         static void HaveRequirementItemsPostfix(Recipe piece, bool discover, int qualityLevel, int amount, ref bool __result)
         {
             if (__result || piece == null || piece.m_resources == null || Player.m_localPlayer == null) return;
-            if (!HasRequiredStationForNewCraft(piece, qualityLevel)) return;
+            if (!HasRequiredStation(piece)) return;
             if (CanCoverRequirements(piece.m_resources, qualityLevel, amount)) __result = true;
         }
 
@@ -184,7 +184,7 @@ namespace Codex.EpicLootCraftFromChests {
         /// names a station. Station-free recipes always pass, so the chest fallback cannot bypass
         /// the minimum station level.
         /// </summary>
-        static bool HasRequiredStationForNewCraft(Recipe recipe, int qualityLevel)
+        static bool HasRequiredStation(Recipe recipe)
         {
             if (recipe.m_craftingStation == null) return true;
             var station = Player.m_localPlayer.GetCurrentCraftingStation();
