@@ -253,10 +253,8 @@ namespace Codex.EpicLootCraftFromChests {
                 var needed = req.GetAmount(qualityLevel) * multiplier;
                 var fromInventory = inventory.CountItems(itemName);
                 var fromChests = ChestCount(itemName, chests);
-                var totalAvailable = fromInventory + fromChests;
-                var isMet = totalAvailable >= needed;
                 LogRequirementDiagnostic(itemName, needed, fromInventory, fromChests, chests == null ? 0 : chests.Count);
-                if (!isMet) return false;
+                if (fromInventory + fromChests < needed) return false;
             }
             return true;
         }
